@@ -38,8 +38,10 @@ public class LegacyMetadataTests {
         return stream.ToArray();
     }
 
+    static bool Inventory(string path) => path == "installerResources/AmneziaVPN/5.0.1.5.txt";
+
     static IOException Refuse(string name, byte[] data, ISet<string> resources = null) =>
-        Assert.Throws<IOException>(() => LegacyMetadata.Validate(name, data, Target, resources ?? Known, path => path == "installerResources/AmneziaVPN/5.0.1.5.txt"));
+        Assert.Throws<IOException>(() => LegacyMetadata.Validate(name, data, Target, resources ?? Known, Inventory));
 
     static byte[] Words(params long[] words) {
         var data = new byte[words.Length * 8];
@@ -55,12 +57,12 @@ public class LegacyMetadataTests {
     [Fact]
     public void MaintenanceToolDatWithKnownResourceAndOperationsIsAccepted() {
         LegacyMetadata.Validate("maintenancetool.dat", Dat("Mkdir", Mkdir, "Extract", Extract, "Execute", Execute, "MinimumProgress", MinimumProgress),
-            Target, Known, path => path == "installerResources/AmneziaVPN/5.0.1.5.txt");
+            Target, Known, Inventory);
     }
 
     [Theory]
-    [InlineData(5, 99)]
-    [InlineData(6, 101)]
+    [InlineData(5, 99)]  // one word short
+    [InlineData(6, 101)] // the last word is the other cookie
     public void InstallerDatOfOtherSizeOrWordsIsRefused(int words, int check) {
         Assert.EndsWith("Проверка M" + check + ".", Refuse("installer.dat", Words(0, 0, 0, 32, 0x12023234L, -4439693689700849415L)[..(words * 8)]).Message);
     }
