@@ -26,7 +26,7 @@ internal static class LegacyMetadata {
     /// The bounds check makes a truncated or lying offset fail as a check failure rather than an
     /// ArgumentException.
     /// </summary>
-    private static long Int(byte[] data, int offset) { Require(offset >= 0 && offset <= data.Length - 8, 21); return BitConverter.ToInt64(data, offset); }
+    private static long Word(byte[] data, int offset) { Require(offset >= 0 && offset <= data.Length - 8, 21); return BitConverter.ToInt64(data, offset); }
     private static string Hash(byte[] data, int offset, int length) { using (var s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(data, offset, length)).Replace("-", ""); }
     /// <summary>
     /// Reads a string as an Int64 byte length followed by bytes. The length is capped at 256 KiB
@@ -103,7 +103,7 @@ internal static class LegacyMetadata {
                 // installer.dat is always exactly six fixed 64-bit words and has no metadata.
                 Require(data.Length == 48, 99);
                 long[] values = { 0, 0, 0, 32, Marker, ExeCookie };
-                for (int i = 0; i < values.Length; i++) Require(Int(data, i * 8) == values[i], 101);
+                for (int i = 0; i < values.Length; i++) Require(Word(data, i * 8) == values[i], 101);
                 return;
             }
             // 104 bytes is the smallest size that holds one resource entry plus the trailer and
@@ -112,25 +112,25 @@ internal static class LegacyMetadata {
             // The trailer is read backward from the end: the cookie is at -8, the marker at -16,
             // the file's own total length at -24, the resource count at -32, and the metadata
             // length and offset at -40 and -48.
-            int total = data.Length; Require(Int(data, total - 8) == DatCookie && Int(data, total - 16) == Marker && Int(data, total - 24) == total, 106);
-            long count = Int(data, total - 32); Require(count >= 1 && count <= 16, 107);
+            int total = data.Length; Require(Word(data, total - 8) == DatCookie && Word(data, total - 16) == Marker && Word(data, total - 24) == total, 106);
+            long count = Word(data, total - 32); Require(count >= 1 && count <= 16, 107);
             // The table starts below the trailer. For example, with count 2, countPos is total -
             // 96 and the entries start at countPos + 16.
             int countPos = total - ((int)count * 16 + 64);
-            long metadataStart = Int(data, countPos); Require(Int(data, countPos + 8) == 16 && metadataStart == countPos - 16, 109);
+            long metadataStart = Word(data, countPos); Require(Word(data, countPos + 8) == 16 && metadataStart == countPos - 16, 109);
             // The three words just before the table must be zero. The metadata therefore ends at
             // countPos - 24.
-            Require(Int(data, countPos - 8) == 0 && Int(data, countPos - 16) == 0 && Int(data, countPos - 24) == 0, 110);
+            Require(Word(data, countPos - 8) == 0 && Word(data, countPos - 16) == 0 && Word(data, countPos - 24) == 0, 110);
             long expectedOffset = 0;
             for (int i = 0; i < count; i++) {
-                long offset = Int(data, countPos + 16 + i * 16), length = Int(data, countPos + 24 + i * 16);
+                long offset = Word(data, countPos + 16 + i * 16), length = Word(data, countPos + 24 + i * 16);
                 // Resources must lie back to back from offset 0 with no gaps, and each must end
                 // before the table.
                 Require(offset == expectedOffset && length > 0 && length <= countPos - offset, 114);
                 Require(resources.Contains(Hash(data, (int)offset, (int)length)), 115);
                 expectedOffset += length;
             }
-            long mOffset = Int(data, total - 48), mLength = Int(data, total - 40);
+            long mOffset = Word(data, total - 48), mLength = Word(data, total - 40);
             // The metadata must directly follow the last resource and fill the space up to the
             // zero words.
             Require(mOffset == expectedOffset && mLength >= 16 && mOffset + mLength == countPos - 24, 118);
