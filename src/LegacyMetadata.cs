@@ -18,8 +18,8 @@ internal static class LegacyMetadata {
     /// <summary>
     /// Every failure becomes an IOException, and the number passed in tells which check failed.
     /// </summary>
-    private static void Require(bool yes, [System.Runtime.CompilerServices.CallerLineNumber] int check = 0) {
-        if (!yes) throw new IOException("Неизвестные или изменённые данные старого установщика. " +
+    private static void Require(bool condition, [System.Runtime.CompilerServices.CallerLineNumber] int check = 0) {
+        if (!condition) throw new IOException("Неизвестные или изменённые данные старого установщика. " +
             "Обновление остановлено до запуска IFW. Проверка M" + check + ".");
     }
     /// <summary>
